@@ -108,7 +108,8 @@ namespace VelraTro.DynamicProxy.Tests
         [Fact]
         public void ThrowingHookIsLoggedAndCallErrorComesAfterTheAfterHooks()
         {
-            Assert.Throws<DivideByZeroException>(() => Resolve<ICalculator>().Divide(1, 0));
+            var ex = Assert.Throws<DivideByZeroException>(() => Resolve<ICalculator>().Divide(1, 0));
+            Assert.Contains("Calculator.Divide(", ex.StackTrace);
             Assert.Equal(typeof(Hook).FullName, Assert.Single(_logs.GetSnapshot(), x => x.Level == LogLevel.Error).Category);
             Assert.Equal(new[] { "a>", "<a", "<" }, Log);
         }

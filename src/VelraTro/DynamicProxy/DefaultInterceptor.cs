@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 
 namespace VelraTro.DynamicProxy
 {
@@ -88,11 +89,11 @@ namespace VelraTro.DynamicProxy
                 }
             }
 
-            // The call's error is rethrown only after every after hook has run; throw resets its
-            // stack trace.
+            // The call's error is rethrown only after every after hook has run, keeping its stack
+            // trace.
             if (exception != null)
             {
-                throw exception;
+                ExceptionDispatchInfo.Capture(exception).Throw();
             }
         }
 
