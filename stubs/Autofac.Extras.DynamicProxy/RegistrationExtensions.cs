@@ -1,4 +1,4 @@
-// Stand-in for the Autofac.Extras.DynamicProxy package, which is not served here; Castle.Core makes the proxies.
+// Stand-in for the unserved Autofac.Extras.DynamicProxy package; Castle.Core makes the proxies.
 using Autofac.Builder;
 using Autofac.Core;
 using Castle.DynamicProxy;
@@ -9,7 +9,7 @@ namespace Autofac.Extras.DynamicProxy
 {
     public static class RegistrationExtensions
     {
-        private const string InterceptorsKey = "Autofac.Extras.DynamicProxy.Interceptors";
+        private const string InterceptorsKey = "Interceptors";
 
         private static readonly ProxyGenerator _generator = new ProxyGenerator();
 

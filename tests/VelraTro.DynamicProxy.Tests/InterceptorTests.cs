@@ -12,7 +12,8 @@ namespace VelraTro.DynamicProxy.Tests
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public class Hook : InterceptorAttribute
     {
-        public string Name { get; set; }
+        public static readonly List<string> Log = new List<string>();
+
         public bool Stop { get; set; }
         public bool Fail { get; set; }
         public object Value { get; set; }
@@ -23,7 +24,7 @@ namespace VelraTro.DynamicProxy.Tests
             {
                 throw new InvalidOperationException();
             }
-            InterceptorTests.Log.Add(Name + ">");
+            Log.Add(Order + ">");
             context.Cancel = Stop;
             if (Value != null)
             {
@@ -31,22 +32,24 @@ namespace VelraTro.DynamicProxy.Tests
             }
         }
 
-        public override void Executed(InterceptorContext context) => InterceptorTests.Log.Add("<" + Name);
+        public override void Executed(InterceptorContext context) => Log.Add("<" + Order);
     }
 
     public interface ICalculator
     {
-        [Hook(Name = "a")]
+        [Hook]
         int Add(int x, int y);
 
-        [Hook(Name = "c", Order = 3), Hook(Name = "a", Order = 1), Hook(Name = "b", Order = 2, Stop = true)]
+        [Hook(Order = 3), Hook(Order = 1), Hook(Order = 2, Stop = true)]
         int Subtract(int x, int y);
 
-        [Hook(Name = "a", Value = 42)]
+        [Hook(Value = 42)]
         int Multiply(int x, int y);
 
-        [Hook(Fail = true), Hook(Name = "a", Order = 1)]
+        [Hook(Fail = true), Hook(Order = 1)]
         int Divide(int x, int y);
+
+        int Negate(int x);
     }
 
     public class Calculator : ICalculator
@@ -55,48 +58,35 @@ namespace VelraTro.DynamicProxy.Tests
         public int Subtract(int x, int y) => x - y;
         public int Multiply(int x, int y) => x * y;
         public int Divide(int x, int y) => x / y;
-    }
-
-    public interface IPlain
-    {
-    }
-
-    public class Plain : IPlain
-    {
+        public int Negate(int x) => -x;
     }
 
     public class InterceptorTests
     {
-        public static readonly List<string> Log = new List<string>();
-
         private readonly FakeLogCollector _logs = new FakeLogCollector();
-
-        public InterceptorTests()
-        {
-            Log.Clear();
-        }
 
         private T Resolve<T>(Action<ContainerBuilder> action = null)
         {
+            Hook.Log.Clear();
             var services = WebApplication.CreateBuilder().Services;
             services.AddLogging(x => x.AddProvider(new FakeLoggerProvider(_logs)));
-            services.AddScoped<ICalculator, Calculator>().AddScoped<IPlain, Plain>();
-            return (T)services.AddInterceptor(action).GetService(typeof(T));
+            services.AddScoped<ICalculator, Calculator>().AddScoped<IList<int>, List<int>>();
+            return services.AddInterceptor(action).GetService<T>();
         }
 
         [Fact]
         public void MarkedMethodRunsThroughHooksAndUnmarkedInterfaceStaysPlain()
         {
             Assert.Equal(3, Resolve<ICalculator>().Add(1, 2));
-            Assert.Equal(new[] { "a>", "<a" }, Log);
-            Assert.IsType<Plain>(Resolve<IPlain>());
+            Assert.Equal(new[] { "0>", "<0" }, Hook.Log);
+            Assert.IsType<List<int>>(Resolve<IList<int>>());
         }
 
         [Fact]
         public void HooksRunInOrderAndCancelSkipsTheRest()
         {
             Assert.Equal(3, Resolve<ICalculator>().Subtract(5, 2));
-            Assert.Equal(new[] { "a>", "b>", "<b", "<a" }, Log);
+            Assert.Equal(new[] { "1>", "2>", "<2", "<1" }, Hook.Log);
         }
 
         [Fact]
@@ -108,17 +98,15 @@ namespace VelraTro.DynamicProxy.Tests
         [Fact]
         public void ThrowingHookIsLoggedAndCallErrorComesAfterTheAfterHooks()
         {
-            var ex = Assert.Throws<DivideByZeroException>(() => Resolve<ICalculator>().Divide(1, 0));
-            Assert.Contains("Calculator.Divide(", ex.StackTrace);
+            Assert.Contains("Calculator.Divide(", Assert.Throws<DivideByZeroException>(() => Resolve<ICalculator>().Divide(1, 0)).StackTrace);
             Assert.Equal(typeof(Hook).FullName, Assert.Single(_logs.GetSnapshot(), x => x.Level == LogLevel.Error).Category);
-            Assert.Equal(new[] { "a>", "<a", "<" }, Log);
+            Assert.Equal(new[] { "1>", "<1", "<0" }, Hook.Log);
         }
 
         [Fact]
         public void ActionRegistrationsReplaceIntercepted()
         {
-            var calculator = new Calculator();
-            Assert.Same(calculator, Resolve<ICalculator>(x => x.RegisterInstance<ICalculator>(calculator)));
+            Assert.IsType<Calculator>(Resolve<ICalculator>(x => x.RegisterType<Calculator>().As<ICalculator>()));
         }
     }
 }
