@@ -9,11 +9,6 @@ namespace Example
         {
             context.Factory.CreateLogger<LogAttribute>().LogInformation("{Method}({Arguments})", context.ServiceMethod.Name, context.Invocation.Arguments);
         }
-
-        public override void Executed(InterceptorContext context)
-        {
-            context.Factory.CreateLogger<LogAttribute>().LogInformation("{Method} returned {Value}", context.ServiceMethod.Name, context.ReturnValue);
-        }
     }
 
     public interface IGreeter
@@ -24,7 +19,7 @@ namespace Example
 
     public class Greeter : IGreeter
     {
-        public string Greet(string name) => string.IsNullOrEmpty(name) ? throw new ArgumentException("A name is needed.", nameof(name)) : $"Hello, {name}!";
+        public string Greet(string name) => $"Hello, {name}!";
     }
 
     public class Startup

@@ -18,7 +18,7 @@ namespace Autofac.Extras.DynamicProxy
         {
             return registration.OnActivating(e =>
             {
-                var interfaces = e.Component.Services.OfType<IServiceWithType>().Select(x => x.ServiceType).Where(x => x.IsInterface).ToArray();
+                var interfaces = e.Component.Services.OfType<IServiceWithType>().Select(x => x.ServiceType).ToArray();
                 var interceptors = ((Type[])e.Component.Metadata[InterceptorsKey]).Select(x => (IInterceptor)e.Context.Resolve(x)).ToArray();
                 e.ReplaceInstance(_generator.CreateInterfaceProxyWithTarget(interfaces[0], interfaces[1..], e.Instance, interceptors));
             });

@@ -12,17 +12,16 @@ namespace VelraTro.DynamicProxy.Tests
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public class Hook : InterceptorAttribute
     {
-        public static readonly List<string> Log = new List<string>();
+        public static readonly List<string> Log = new();
 
-        public bool Stop { get; set; }
-        public bool Fail { get; set; }
-        public object Value { get; set; }
+        public bool Stop, Fail;
+        public object Value;
 
         public override void Executing(InterceptorContext context)
         {
             if (Fail)
             {
-                throw new InvalidOperationException();
+                throw new Exception();
             }
             Log.Add(Order + ">");
             context.Cancel = Stop;
@@ -63,14 +62,14 @@ namespace VelraTro.DynamicProxy.Tests
 
     public class InterceptorTests
     {
-        private readonly FakeLogCollector _logs = new FakeLogCollector();
+        private readonly FakeLogCollector _logs = new();
 
         private T Resolve<T>(Action<ContainerBuilder> action = null)
         {
             Hook.Log.Clear();
             var services = WebApplication.CreateBuilder().Services;
             services.AddLogging(x => x.AddProvider(new FakeLoggerProvider(_logs)));
-            services.AddScoped<ICalculator, Calculator>().AddScoped<IList<int>, List<int>>();
+            services.AddSingleton<ICalculator, Calculator>().AddScoped<IList<int>, List<int>>();
             return services.AddInterceptor(action).GetService<T>();
         }
 
@@ -79,6 +78,8 @@ namespace VelraTro.DynamicProxy.Tests
         {
             Assert.Equal(3, Resolve<ICalculator>().Add(1, 2));
             Assert.Equal(new[] { "0>", "<0" }, Hook.Log);
+            var provider = Resolve<IServiceProvider>();
+            Assert.Same(provider.GetService<ICalculator>(), provider.CreateScope().ServiceProvider.GetService<ICalculator>());
             Assert.IsType<List<int>>(Resolve<IList<int>>());
         }
 

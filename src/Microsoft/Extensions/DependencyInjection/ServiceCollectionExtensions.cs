@@ -18,7 +18,7 @@ namespace Microsoft.Extensions.DependencyInjection
             // Only interface registrations with at least one method carrying InterceptorAttribute
             // are picked; their implementation types get re-registered with a proxy below.
             var types = services.Where(x => x.ServiceType.IsInterface && x.ServiceType.GetMethods().Any(y => y.IsDefined(typeof(InterceptorAttribute))))
-                                  .Select(x => x.ImplementationType).ToArray();
+                                  .ToLookup(x => x.Lifetime, x => x.ImplementationType);
 
             var builder = new ContainerBuilder();
 
@@ -26,17 +26,28 @@ namespace Microsoft.Extensions.DependencyInjection
             // overrides the plain ones for the same interfaces.
             builder.Populate(services);
 
-            if (types != null && types.Length > 0)
+            if (types != null && types.Count > 0)
             {
                 // register Interceptor
                 builder.RegisterType<DefaultInterceptor>();
 
                 // register interceptor method
-                builder.RegisterTypes(types)
+                foreach (var group in types)
+                {
+                    var registration = builder.RegisterTypes(group.ToArray())
                         .AsImplementedInterfaces()
                         .EnableInterfaceInterceptors()
-                        .InterceptedBy(typeof(DefaultInterceptor))
-                        .InstancePerLifetimeScope();
+                        .InterceptedBy(typeof(DefaultInterceptor));
+
+                    if (group.Key == ServiceLifetime.Singleton)
+                    {
+                        registration.SingleInstance();
+                    }
+                    else if (group.Key == ServiceLifetime.Scoped)
+                    {
+                        registration.InstancePerLifetimeScope();
+                    }
+                }
             }
 
             // Runs after the interceptor setup, so caller registrations can replace anything added
